@@ -90,10 +90,10 @@ namespace SynchronizerNS {
 						if(DateTime.UtcNow >= _nextTime) {
 							TimerCallbackArgs timerArgs = new TimerCallbackArgs(stateObject, _userPeriod_ms);
 							try {
-								_scheduler.LaunchNewTask(timerCallbackInvoker, timerArgs);
+								_scheduler.RunInline(timerCallbackInvoker, timerArgs);
 							} finally {
-								// Due time counts from launch, using whatever nextDueTime_ms holds
-								// when LaunchNewTask returns; -1 makes the job due at the next
+								// Due time counts from when the callback returns, using whatever
+								// nextDueTime_ms holds then; -1 makes the job due at the next
 								// poll.
 								_nextTime = DateTime.UtcNow.AddMilliseconds(timerArgs.nextDueTime_ms);
 								setPeriod_ms(timerArgs.nextDueTime_ms);

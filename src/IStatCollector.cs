@@ -1,0 +1,10 @@
+namespace MibeVanPricesInterfaces
+{
+    /// <summary>
+    /// Takes the values recorded for one statistic.
+    /// </summary>
+    public interface IStatCollector
+    {
+        void Add(double value);
+    }
+}
