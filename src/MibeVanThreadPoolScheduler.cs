@@ -286,6 +286,8 @@ namespace SynchronizerNS
                     nextDropTime = NextDropTime(start);
                     statistics.Add(MibevanThreadStatistics.StatName.DropCount, 1d);
                     statistics.Add(MibevanThreadStatistics.StatName.DropDuration, DateTime.UtcNow.Subtract(firstDropStart).TotalMilliseconds);
+                    // nextDropTime now lies ahead of start, so no catch-up burst follows.
+                    return item;
                 }
                 else
                 {

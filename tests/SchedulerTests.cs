@@ -78,6 +78,7 @@ namespace SynchronizerNS.Tests
             Assert.Equal(drops, dropped.Count > 0);
             Assert.Empty(ran.Intersect(dropped));
             Assert.Equal(Enumerable.Range(0, 60), ran.Concat(dropped).OrderBy(i => i));
+            Assert.All(TestStatFactory.Values(scheduler, "DropDuration"), ms => Assert.InRange(ms, 0d, 5000d));
         }
 
         [Fact]
