@@ -340,12 +340,18 @@ namespace SynchronizerNS
                 {
                     Execute(item);
                 }
+                catch (Exception)
+                {
+                    // A callback's exception must not end the process or stop the queue.
+                }
                 finally
                 {
-                    // After Dispose the loop exits and remaining items are not run.
+                    // After Dispose the loop exits and remaining items are not run. A null item
+                    // means DequeueItem found the queue empty and cleared workerRunning, so any
+                    // worker started since then owns the queue.
                     if (running)
                     {
-                        if (workerRunning)
+                        if (item != null)
                             again = true;
                     }
                 }
@@ -415,6 +421,10 @@ namespace SynchronizerNS
                 lock (syncRoot)
                 {
                     queue.Clear();
+                }
+                if (dropScheduler != null)
+                {
+                    dropScheduler.Dispose();
                 }
             }
             disposed = true;

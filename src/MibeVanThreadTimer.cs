@@ -53,9 +53,10 @@ namespace SynchronizerNS {
 			_nextTime =DateTime.UtcNow.AddMilliseconds(firstDueTime_ms);
 			_userPeriod_ms = period_ms;
 			setPeriod_ms(period_ms);
-			// Starts as a one-shot timer firing at once; each tick re-arms it, so polls never
-			// overlap.
-			_callbackTimer = new Timer(new System.Threading.TimerCallback(timerCallbackImpl), stateObject, 0, _infiniteTimerFrequency);
+			// Made stopped and started once assigned, so a tick never finds the field unset. It fires
+			// at once as a one-shot timer; each tick re-arms it, so polls never overlap.
+			_callbackTimer = new Timer(new System.Threading.TimerCallback(timerCallbackImpl), stateObject, _infiniteTimerFrequency, _infiniteTimerFrequency);
+			_callbackTimer.Change(0, _infiniteTimerFrequency);
 		}
 		public class TimerCallbackArgs {
 			public TimerCallbackArgs(object stateObject, long next_dueTime_ms) {
@@ -91,6 +92,8 @@ namespace SynchronizerNS {
 							TimerCallbackArgs timerArgs = new TimerCallbackArgs(stateObject, _userPeriod_ms);
 							try {
 								_scheduler.RunInline(timerCallbackInvoker, timerArgs);
+							} catch(Exception) {
+								// A callback's exception must not end the process; the timer goes on.
 							} finally {
 								// Due time counts from when the callback returns, using whatever
 								// nextDueTime_ms holds then; -1 makes the job due at the next
@@ -104,8 +107,11 @@ namespace SynchronizerNS {
 					}
 				}
 			} finally {
-				if(!_isDisposed) {
-					_callbackTimer.Change(_period_ms, _infiniteTimerFrequency);
+				// Under the lock that Dispose takes, so a disposed timer is never re-armed.
+				lock(_syncLocker) {
+					if(!_isDisposed) {
+						_callbackTimer.Change(_period_ms, _infiniteTimerFrequency);
+					}
 				}
 			}
 		}
@@ -116,10 +122,13 @@ namespace SynchronizerNS {
 		private bool _isDisposed = false;
 
 		protected virtual void Dispose(bool disposing) {
-			if(!_isDisposed) {
-				_isDisposed = true;
-				_scheduler.Dispose();
-				_callbackTimer.Dispose();
+			// A running tick holds this lock, so Dispose waits for its callback to return.
+			lock(_syncLocker) {
+				if(!_isDisposed) {
+					_isDisposed = true;
+					_scheduler.Dispose();
+					_callbackTimer.Dispose();
+				}
 			}
 		}
 

@@ -21,6 +21,8 @@ namespace SynchronizerNS.Tests
             int maxActive = 0;
             Assert.True(scheduler.QueueUserWorkItem(_ => { started.Set(); gate.Wait(); }, null));
             Assert.True(started.Wait(Timeout));
+            // A callback that throws neither ends the process nor stops the queue.
+            Assert.True(scheduler.QueueUserWorkItem(_ => throw new InvalidOperationException(), null));
             for (int i = 0; i < 5; i++)
             {
                 Assert.True(scheduler.QueueUserWorkItem(state =>
@@ -32,10 +34,28 @@ namespace SynchronizerNS.Tests
                     done.Signal();
                 }, i));
             }
-            Assert.Equal(5, scheduler.QueueCount);
+            Assert.Equal(6, scheduler.QueueCount);
             gate.Set();
             Assert.True(done.Wait(Timeout));
             Assert.Equal(new object[] { 0, 1, 2, 3, 4 }, seen);
+            // Each item is queued a little after the one before it starts, so some arrive just as
+            // the worker finds the queue empty; they still run one at a time.
+            var next = new AutoResetEvent(false);
+            var all = new CountdownEvent(40000);
+            for (int i = 0; i < 40000; i++)
+            {
+                scheduler.QueueUserWorkItem(_ =>
+                {
+                    next.Set();
+                    maxActive = Math.Max(maxActive, Interlocked.Increment(ref active));
+                    Thread.SpinWait(300);
+                    Interlocked.Decrement(ref active);
+                    all.Signal();
+                }, null);
+                Assert.True(next.WaitOne(Timeout));
+                Thread.SpinWait(i % 400);
+            }
+            Assert.True(all.Wait(Timeout));
             Assert.Equal(1, maxActive);
             // Without a factory nothing is collected.
             Assert.Empty(scheduler.PoolStatistics());

@@ -14,6 +14,7 @@ namespace SynchronizerNS.Tests
         {
             var runs = new ConcurrentQueue<(DateTime At, object State)>();
             var three = new CountdownEvent(3);
+            bool thirdReturned = false;
             var created = DateTime.UtcNow;
             var timer = new MibeVanThreadTimer("timer-period", args =>
             {
@@ -22,9 +23,16 @@ namespace SynchronizerNS.Tests
                 {
                     three.Signal();
                 }
+                if (runs.Count == 3)
+                {
+                    Thread.Sleep(300);
+                    thirdReturned = true;
+                }
             }, 200, 100, "state", null);
             Assert.True(three.Wait(Timeout));
+            // Dispose, called while the third run sleeps, waits for it to return.
             timer.Dispose();
+            Assert.True(thirdReturned);
             int count = runs.Count;
             Thread.Sleep(500);
             Assert.Equal(count, runs.Count);
@@ -46,6 +54,11 @@ namespace SynchronizerNS.Tests
                 if (!runs.IsSet)
                 {
                     runs.Signal();
+                }
+                // The first run throws; the timer still runs again.
+                if (runs.CurrentCount == 1)
+                {
+                    throw new InvalidOperationException();
                 }
             }, 0, 60000, null, null);
             Assert.True(runs.Wait(Timeout));
