@@ -11,11 +11,11 @@ namespace SynchronizerNS
         /// -2 is the pseudo-handle meaning the calling thread; it needs no closing and is valid
         /// only on that thread.
         /// </summary>
-        static readonly System.IntPtr CurrentThreadHandle = (System.IntPtr)(-2);
+        static readonly IntPtr CurrentThreadHandle = (IntPtr)(-2);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool GetThreadTimes(System.IntPtr hThread, 
-                                out System.Runtime.InteropServices.ComTypes.FILETIME lpCreationTime, out System.Runtime.InteropServices.ComTypes.FILETIME lpExitTime, out System.Runtime.InteropServices.ComTypes.FILETIME lpKernelTime, out System.Runtime.InteropServices.ComTypes.FILETIME lpUserTime);
+        static extern bool GetThreadTimes(IntPtr hThread, 
+                                out FILETIME lpCreationTime, out FILETIME lpExitTime, out FILETIME lpKernelTime, out FILETIME lpUserTime);
 
         [DllImport("kernel32.dll")]
         static extern int GetCurrentThreadId();
@@ -27,24 +27,24 @@ namespace SynchronizerNS
             userTime_ms = 0;
             kernelTime_ms = 0;
             
-            ulong userLow;
-            ulong userHigh;
+            ulong low;
+            ulong high;
 
             try
             {
-                if (GetThreadTimes(ThreadUtility.CurrentThreadHandle, out _, out _, out System.Runtime.InteropServices.ComTypes.FILETIME kernelTime, out System.Runtime.InteropServices.ComTypes.FILETIME userTime))
+                if (GetThreadTimes(ThreadUtility.CurrentThreadHandle, out _, out _, out FILETIME kernelTime, out FILETIME userTime))
                 {
                     // Each half is cast to uint before widening so a negative int low word is not
                     // sign-extended into the high bits.
-                    userLow = (uint)userTime.dwLowDateTime;
-                    userHigh = (uint)userTime.dwHighDateTime; userHigh = userHigh << 32;
-                    // FILETIME counts 100-nanosecond ticks, so dividing by 10000 gives
-                    // milliseconds; e.g. 25,000,000 ticks become 2500 ms.
-                    userTime_ms = (int)((userHigh | userLow) / 10000);
+                    low = (uint)userTime.dwLowDateTime;
+                    high = (uint)userTime.dwHighDateTime; high = high << 32;
+                    // FILETIME counts 100-nanosecond ticks, as TimeSpan does, so dividing by
+                    // TicksPerMillisecond gives milliseconds; e.g. 25,000,000 ticks become 2500 ms.
+                    userTime_ms = (int)((high | low) / TimeSpan.TicksPerMillisecond);
 
-                    userHigh = (uint)kernelTime.dwHighDateTime; userHigh = userHigh << 32;
-                    userLow = (uint)kernelTime.dwLowDateTime;
-                    kernelTime_ms = (int)((userHigh | userLow) / 10000);
+                    high = (uint)kernelTime.dwHighDateTime; high = high << 32;
+                    low = (uint)kernelTime.dwLowDateTime;
+                    kernelTime_ms = (int)((high | low) / TimeSpan.TicksPerMillisecond);
 
                     return;
                 }
