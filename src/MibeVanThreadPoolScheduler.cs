@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
-using System.Text.RegularExpressions;
 using MibeVanPricesInterfaces;
 namespace SynchronizerNS
 {
@@ -82,8 +80,7 @@ namespace SynchronizerNS
             bool queued;
             if (!running)
             {
-                queued = false;
-                return queued;
+                return false;
             }
             WorkItem item = null;
             // With OnlyQueueIfEmpty the item is built only inside the lock once the queue is known
@@ -92,8 +89,7 @@ namespace SynchronizerNS
             {
                 item = new WorkItem(callback, state, DropCallback);
             }
-            object syncRoot = ((System.Collections.ICollection)queue).SyncRoot;
-            lock (syncRoot)
+            lock (((System.Collections.ICollection)queue).SyncRoot)
             {
                 if (queue.Count != 0 && OnlyQueueIfEmpty)
                 {
@@ -178,9 +174,8 @@ namespace SynchronizerNS
         }
         private WorkItem DequeueItem(DateTime now)
         {
-            TimeSpan waited;
             WorkItem item = null;
-            bool isEmpty = false;
+            bool isEmpty;
             lock (((System.Collections.ICollection)this.queue).SyncRoot)
             {
                 // Clearing workerRunning under the lock means an enqueue after this point starts a
@@ -193,10 +188,7 @@ namespace SynchronizerNS
                 {
                     item = queue.Dequeue();
                 }
-                if (queue.Count == 0)
-                {
-                    isEmpty = true;
-                }
+                isEmpty = queue.Count == 0;
             }
             if (item == null)
             {
@@ -211,10 +203,10 @@ namespace SynchronizerNS
             {
                 return item;
             }
-            waited = now.Subtract(item.EnqueuedAt);
+            TimeSpan waited = now.Subtract(item.EnqueuedAt);
             // The last item in the queue is never marked for dropping, and any item under the
             // latency limit ends the overload period.
-            if (waited.TotalMilliseconds < maxLatencyMs | isEmpty)
+            if (waited.TotalMilliseconds < maxLatencyMs || isEmpty)
             {
                 dropAllowedAfter = DateTime.MinValue;
                 return item;
@@ -296,7 +288,7 @@ namespace SynchronizerNS
                         dropping = false;
                         return item;
                     }
-                    if (!(start >= nextDropTime))
+                    if (start < nextDropTime)
                     {
                         return item;
                     }
@@ -373,24 +365,19 @@ namespace SynchronizerNS
             if (item != null)
             {
                 var start = DateTime.UtcNow;
-                var waited = start.Subtract(item.EnqueuedAt);
-                double latencyMs = waited.TotalMilliseconds;
+                double latencyMs = start.Subtract(item.EnqueuedAt).TotalMilliseconds;
                 ThreadUtility.CurrentThreadTime(out int userBefore, out int kernelBefore);
                 statistics.Add(MibevanThreadStatistics.StatName.CallbackLatency, latencyMs);
                 item.Run();
-                var end = DateTime.UtcNow;
-                var worked = end.Subtract(start);
-                double workMs = worked.TotalMilliseconds;
+                double workMs = DateTime.UtcNow.Subtract(start).TotalMilliseconds;
                 ThreadUtility.CurrentThreadTime(out int userAfter, out int kernelAfter);
-                int userDelta = userAfter - userBefore;
-                double userTime = userDelta;
+                double userTime = userAfter - userBefore;
                 // Negative deltas, e.g. from counter wrap-around, count as zero.
                 if (userTime < 0)
                 {
                     userTime = 0;
                 }
-                int kernelDelta = kernelAfter - kernelBefore;
-                double kernelTime = kernelDelta;
+                double kernelTime = kernelAfter - kernelBefore;
                 if (kernelTime < 0)
                 {
                     kernelTime = 0;
@@ -402,7 +389,7 @@ namespace SynchronizerNS
                 double cpuPercent = 0;
                 // Guards against NaN or infinity; otherwise user 3 plus kernel 1 over workMs 8
                 // gives 50.
-                if (workMs != 0L)
+                if (workMs != 0)
                 {
                     cpuPercent = cpuTime / workMs * 100;
                 }
@@ -417,8 +404,7 @@ namespace SynchronizerNS
                 // Set before clearing so new enqueues are refused; cleared items get no drop
                 // callback.
                 running = false;
-                var syncRoot = ((System.Collections.ICollection)this.queue).SyncRoot;
-                lock (syncRoot)
+                lock (((System.Collections.ICollection)this.queue).SyncRoot)
                 {
                     queue.Clear();
                 }
