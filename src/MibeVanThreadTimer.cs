@@ -55,7 +55,7 @@ namespace SynchronizerNS {
 			setPeriod_ms(period_ms);
 			// Made stopped and started once assigned, so a tick never finds the field unset. It fires
 			// at once as a one-shot timer; each tick re-arms it, so polls never overlap.
-			_callbackTimer = new Timer(new System.Threading.TimerCallback(timerCallbackImpl), stateObject, _infiniteTimerFrequency, _infiniteTimerFrequency);
+			_callbackTimer = new Timer(timerCallbackImpl, stateObject, _infiniteTimerFrequency, _infiniteTimerFrequency);
 			_callbackTimer.Change(0, _infiniteTimerFrequency);
 		}
 		public class TimerCallbackArgs {
